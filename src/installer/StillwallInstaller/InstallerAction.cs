@@ -1,0 +1,8 @@
+namespace StillwallInstaller;
+
+internal enum InstallerAction
+{
+    None,
+    Install,
+    Uninstall,
+}
