@@ -2,7 +2,6 @@ namespace StillwallInstaller;
 
 internal sealed class SetupForm : Form
 {
-    private readonly InstallerAction action;
     private readonly Label status = new() { Dock = DockStyle.Fill, Padding = new Padding(12), TextAlign = ContentAlignment.MiddleLeft };
     private readonly ProgressBar progress = new() { Dock = DockStyle.Bottom, Style = ProgressBarStyle.Marquee, Visible = false };
     private readonly Button install = new() { Text = "Install", AutoSize = true, Enabled = false };
@@ -12,7 +11,6 @@ internal sealed class SetupForm : Form
 
     internal SetupForm(InstallerAction action)
     {
-        this.action = action;
         Text = "Stillwall Setup";
         ClientSize = new Size(460, 150);
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -29,7 +27,7 @@ internal sealed class SetupForm : Form
             Close();
         };
         close.Click += (_, _) => Close();
-        Shown += async (_, _) => await (this.action == InstallerAction.None ? ShowStateAsync() : RunAsync(this.action));
+        Shown += async (_, _) => await (action == InstallerAction.None ? ShowStateAsync() : RunAsync(action));
     }
 
     private async Task ShowStateAsync()
