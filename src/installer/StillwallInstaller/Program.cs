@@ -238,8 +238,9 @@ internal static class Program
             RedirectStandardError = true,
         };
         using var process = Process.Start(info) ?? throw new InvalidOperationException($"Could not start {executable}.");
+        var errorTask = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
-        var error = process.StandardError.ReadToEnd();
+        var error = errorTask.Result;
         process.WaitForExit();
         if (throwOnError && process.ExitCode != 0)
         {
